@@ -15,7 +15,7 @@ static class Model
     {
         var model = (JsonObject)Node(System.IO.File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "house.json")));
         change?.Invoke(model);
-        var path = Path.Combine(Path.GetTempPath(), $"h1-test-{Guid.NewGuid():N}.json");
+        var path = Path.Combine(AppContext.BaseDirectory, $"h1-test-{Guid.NewGuid():N}.json");
         System.IO.File.WriteAllText(path, model.ToJsonString());
         return path;
     }
