@@ -140,10 +140,17 @@ public class WallType : ElementType
 
 public class Wall : Element
 {
-    /// <summary>Where the wall stands, from its constraints.</summary>
-    internal double Bottom, Top;
     public WallType WallType => (WallType)Document.GetElement(TypeId)!;
     public double Width => WallType.Width;
+
+    /// <summary>Where the wall stands, from its constraints.</summary>
+    internal double Bottom => ((Level)Document.GetElement(Value(BuiltInParameter.WALL_BASE_CONSTRAINT).AsElementId())!).Elevation
+        + Value(BuiltInParameter.WALL_BASE_OFFSET).AsDouble();
+    internal double Top => Document.GetElement(Value(BuiltInParameter.WALL_HEIGHT_TYPE).AsElementId()) is Level top
+        ? top.Elevation + Value(BuiltInParameter.WALL_TOP_OFFSET).AsDouble()
+        : Bottom + Value(BuiltInParameter.WALL_USER_HEIGHT_PARAM).AsDouble();
+
+    Parameter Value(BuiltInParameter parameter) => get_Parameter(parameter)!;
 }
 
 public class RoofBase : Element;

@@ -8,7 +8,11 @@ public class XYZ(double x, double y, double z)
     public double Z { get; } = z;
 
     public double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
-    public XYZ Normalize() => new(X / GetLength(), Y / GetLength(), Z / GetLength());
+    public XYZ Normalize()
+    {
+        var length = GetLength();
+        return new(X / length, Y / length, Z / length);
+    }
     public double DotProduct(XYZ other) => X * other.X + Y * other.Y + Z * other.Z;
     public double DistanceTo(XYZ other) => new XYZ(X - other.X, Y - other.Y, Z - other.Z).GetLength();
 }

@@ -61,7 +61,6 @@ internal record ModelFile(ProjectData? Project, bool Family, string[]? Phases, L
         foreach (var w in Walls ?? [])
         {
             var level = levels[w.BaseLevel];
-            var top = w.TopLevel == null ? null : levels[w.TopLevel];
             var bottom = level.Elevation + w.BaseOffset / MM;
             var wall = doc.Add(new Wall
             {
@@ -69,12 +68,10 @@ internal record ModelFile(ProjectData? Project, bool Family, string[]? Phases, L
                 TypeId = wallTypes[w.Type].Id,
                 LevelId = level.Id,
                 Location = new LocationCurve(new(Point(w.Start, bottom), Point(w.End, bottom))),
-                Bottom = bottom,
-                Top = top != null ? top.Elevation + w.TopOffset / MM : bottom + w.Height / MM,
             });
             wall.Set(BuiltInParameter.WALL_BASE_CONSTRAINT, level.Id);
             wall.Set(BuiltInParameter.WALL_BASE_OFFSET, w.BaseOffset / MM);
-            wall.Set(BuiltInParameter.WALL_HEIGHT_TYPE, top?.Id ?? ElementId.InvalidElementId);
+            wall.Set(BuiltInParameter.WALL_HEIGHT_TYPE, w.TopLevel == null ? ElementId.InvalidElementId : levels[w.TopLevel].Id);
             wall.Set(BuiltInParameter.WALL_TOP_OFFSET, w.TopOffset / MM);
             wall.Set(BuiltInParameter.WALL_USER_HEIGHT_PARAM, w.Height / MM);
             wall.Set(BuiltInParameter.WALL_TOP_IS_ATTACHED, w.RoofAttached ? 1 : 0);
