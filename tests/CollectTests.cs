@@ -82,11 +82,16 @@ public class CollectTests
         {
             Model.Add(m, "wallTypes", """{ "name": "Glazed", "kind": "curtain" }""");
             m["walls"]![1] = Model.Node("""{ "name": "N", "type": "Glazed", "start": [-70, 5000], "end": [11180, 5000], "baseLevel": "Level 1", "topLevel": "Top Plate" }""");
+            m["walls"]![4] = Model.Node("""{ "name": "G", "type": "Glazed", "start": [8000, 0], "end": [8000, 5000], "baseLevel": "Level 1", "topLevel": "Top Plate" }""");
+            m["rooms"]![2]!["outline"] = Model.Node("[[8000, 0], [11110, 0], [11110, 5000], [8000, 5000]]");
         });
         Assert.Equal(13 * 2.4, t.Walls[("Ext", "outside")].AreaGross, 6);
+        // The slab edge runs under the glazing too.
+        Assert.Equal(26, t.SlabPerimeter, 6);
         Assert.Equal(
-            ["Curtain wall · Glazed glazing True 12", "Curtain wall · Glazed glazing True 7.2", "S skylight True 0.764"],
-            t.Openings.Where(o => o.Kind != "door").Select(o => $"{o.Name} {o.Kind} {o.InEnvelope} {Math.Round(o.Area, 3)}"));
+            ["Curtain wall · Glazed glazing True outside 12", "Curtain wall · Glazed glazing True garage 12",
+             "Curtain wall · Glazed glazing True outside 7.2", "S skylight True outside 0.764"],
+            t.Openings.Where(o => o.Kind != "door").Select(o => $"{o.Name} {o.Kind} {o.InEnvelope} {o.Adjoins} {Math.Round(o.Area, 3)}"));
     }
 
     [Fact]

@@ -563,8 +563,9 @@ internal sealed class H1Collect
                         Type = name, Level = ri.Level,
                         WidthMm = (int)Math.Round(len * FT * 1000), HeightMm = (int)Math.Round(h * 1000),
                         Area = len * FT * h,
-                        InEnvelope = adjoins == "outside", Adjoins = adjoins, Room = ri.Name,
+                        InEnvelope = true, Adjoins = adjoins, Room = ri.Name,
                     });
+                    if (onSlab) totals.SlabPerimeter += len * FT;
                     continue;
                 }
                 totals.Wall(name, adjoins, ri.Level, len * FT, h, info, framing);
