@@ -554,6 +554,7 @@ internal sealed class H1Collect
                 var h = Math.Max(0.0, cap - bot) * FT;
                 if (h <= 0) continue;
                 if (roof && ceil == null) totals.Warn("Some walls are attached to a roof: counted to their own top constraint, not up the gable. Under a raked or skillion ceiling the wall above the plate is inside the envelope — add it.");
+                if (onSlab) totals.SlabPerimeter += len * FT;
                 if (info.Curtain)
                 {
                     totals.Opening(new OpeningRec
@@ -565,14 +566,12 @@ internal sealed class H1Collect
                         Area = len * FT * h,
                         InEnvelope = true, Adjoins = adjoins, Room = ri.Name,
                     });
-                    if (onSlab) totals.SlabPerimeter += len * FT;
                     continue;
                 }
                 totals.Wall(name, adjoins, ri.Level, len * FT, h, info, framing);
                 // The frame is recorded under the inner wall when one was found behind, so joint
                 // counting uses the framed wall.
                 totals.Frame((behind ?? wall).Id.Value, name, adjoins, len * FT, h, sill == "heated");
-                if (onSlab) totals.SlabPerimeter += len * FT;
             }
     }
 
