@@ -61,20 +61,14 @@ internal record ModelFile(ProjectData? Project, bool Family, string[]? Phases, L
         foreach (var w in Walls ?? [])
         {
             var level = levels[w.BaseLevel];
-            var bottom = level.Elevation + w.BaseOffset / MM;
-            var wall = doc.Add(new Wall
-            {
-                Name = w.Name ?? "",
-                TypeId = wallTypes[w.Type].Id,
-                LevelId = level.Id,
-                Location = new LocationCurve(new(Point(w.Start, bottom), Point(w.End, bottom))),
-            });
+            var wall = doc.Add(new Wall { Name = w.Name ?? "", TypeId = wallTypes[w.Type].Id, LevelId = level.Id });
             wall.Set(BuiltInParameter.WALL_BASE_CONSTRAINT, level.Id);
             wall.Set(BuiltInParameter.WALL_BASE_OFFSET, w.BaseOffset / MM);
             wall.Set(BuiltInParameter.WALL_HEIGHT_TYPE, w.TopLevel == null ? ElementId.InvalidElementId : levels[w.TopLevel].Id);
             wall.Set(BuiltInParameter.WALL_TOP_OFFSET, w.TopOffset / MM);
             wall.Set(BuiltInParameter.WALL_USER_HEIGHT_PARAM, w.Height / MM);
             wall.Set(BuiltInParameter.WALL_TOP_IS_ATTACHED, w.RoofAttached ? 1 : 0);
+            wall.Location = new LocationCurve(new(Point(w.Start, wall.Bottom), Point(w.End, wall.Bottom)));
             if (w.Name != null) hosts[w.Name] = wall;
         }
         foreach (var name in Roofs ?? []) hosts[name] = doc.Add(new RoofBase { Name = name });
