@@ -20,12 +20,12 @@ internal sealed class H1Collect
     /// half a metre, about 1.64 ft.
     /// </summary>
     const double M = 1 / FT;
-    const double STEP = 0.9842519685039368;      // 300 mm
-    const double STOREY = 4.921259842519684;     // 1500 mm: a floor less than this above another is not a storey
     /// <summary>
     /// STOREY and STEP are given in feet because every height and plan coordinate from the model is
     /// in feet.
     /// </summary>
+    const double STEP = .3 * M;
+    const double STOREY = 1.5 * M;     // a floor less than this above another is not a storey
     readonly Document doc;
     readonly H1Totals totals = new();
     readonly Dictionary<long, RoomInfo> byId = new();
