@@ -380,16 +380,15 @@ internal sealed class H1Collect
     /// the wall's base is a top-plate level.</summary>
     Wall? FloorWall(Wall el, XYZ mid, XYZ n, double z)
     {
-        // Item1 is the wall's bottom. A wall based within a step of the room's level stands on
-        // this floor.
-        if (WallTopBottom(el).Item1 <= z + STEP) return el;
+        // A wall based within a step of the room's level stands on this floor.
+        if (WallTopBottom(el).Bottom <= z + STEP) return el;
         var d = el.Width;
         // This probes behind the wall at half its width, its face, its full width and 0.1 m
         // beyond, at sill height, looking for a wall that does start on this floor.
         foreach (var off in new[] { d / 2, 0, d, d + .1 * M })
         {
             var ow = WallBehind(el, new XYZ(mid.X - n.X * off, mid.Y - n.Y * off, 0), z + SILL * M);
-            if (ow != null && WallTopBottom(ow).Item1 <= z + STEP) return ow;
+            if (ow != null && WallTopBottom(ow).Bottom <= z + STEP) return ow;
         }
         var host = doc.GetElement(Eid(el, BuiltInParameter.WALL_BASE_CONSTRAINT));
         // If no such wall is found, a wall hosted on a top-plate level belongs to the storey above
@@ -460,7 +459,7 @@ internal sealed class H1Collect
         double? ceil = null;
         if (p != null)
             foreach (var b in ceils)
-                if (b!.Min.X <= p.X && p.X <= b.Max.X && b.Min.Y <= p.Y && p.Y <= b.Max.Y
+                if (b.Min.X <= p.X && p.X <= b.Max.X && b.Min.Y <= p.Y && p.Y <= b.Max.Y
                     && lo <= b.Min.Z && b.Min.Z <= hi && (ceil == null || b.Min.Z < ceil))
                 {
                     ceil = b.Min.Z;
