@@ -322,10 +322,10 @@ internal sealed class H1Collect
             var u = new XYZ(b.X - a.X, b.Y - a.Y, 0);
             return u.GetLength() > 1e-6 ? u.Normalize() : null;
         }
-        var byId = walls.ToDictionary(w => w.Wall.Id.Value, w => w);
+        var wallsById = walls.ToDictionary(w => w.Wall.Id.Value, w => w);
         foreach (var f in totals.Frames.Values)
         {
-            if (!byId.TryGetValue(f.Id, out var me)) continue;
+            if (!wallsById.TryGetValue(f.Id, out var me)) continue;
             var (wl, ft, hw, z0, z1) = me;
             XYZ a, b, n;
             try { a = ft.GetEndPoint(0); b = ft.GetEndPoint(1); n = Unit(ft)!; }
@@ -338,8 +338,8 @@ internal sealed class H1Collect
                 // Walls that overlap this wall's height range by less than a step (300 mm) are
                 // treated as on another storey.
                 if (other.Id == wl.Id || o1 < z0 + STEP || o0 > z1 - STEP) continue;
-                XYZ oa, pl, m;
-                try { oa = oc.GetEndPoint(0); pl = oc.GetEndPoint(1); m = Unit(oc)!; }
+                XYZ oa, ob, m;
+                try { oa = oc.GetEndPoint(0); ob = oc.GetEndPoint(1); m = Unit(oc)!; }
                 catch { continue; }
                 // A dot product above 0.87 means the walls are within about 30° of parallel, so
                 // they are skipped as continuations rather than junctions.
@@ -354,7 +354,7 @@ internal sealed class H1Collect
                         // tested again.
                         if (ir != null && ir.Distance <= ohw + hw + .05 * M) ends[i] = true;
                     }
-                foreach (var e in new[] { oa, pl })
+                foreach (var e in new[] { oa, ob })
                 {
                     IntersectionResult? ir = null;
                     try { ir = ft.Project(new XYZ(e.X, e.Y, a.Z)); } catch { }
@@ -510,8 +510,8 @@ internal sealed class H1Collect
                 var wtype = wall.WallType;
                 // A type with no width is given a step (300 mm) so that the probes still reach
                 // past it.
-                var hw = wtype.Width > 0 ? wtype.Width : STEP;
-                var k = KindAcross(mid, n, hw, ri.Z);
+                var width = wtype.Width > 0 ? wtype.Width : STEP;
+                var k = KindAcross(mid, n, width, ri.Z);
                 if (H1Model.Warm(k)) continue;
                 if (!wcache.ContainsKey(wtype.Id.Value)) wcache[wtype.Id.Value] = (NameOf(wtype), WallInfoOf(wtype));
                 Wall? behind = null;
@@ -522,18 +522,18 @@ internal sealed class H1Collect
                 if (wcache[wtype.Id.Value].Info.ExteriorFinish == null)
                     foreach (var off in new[] { .03, .08, .15, .3 })
                     {
-                        var depth = hw + off * M;
+                        var depth = width + off * M;
                         behind = WallBehind(wall, new XYZ(mid.X - n.X * depth, mid.Y - n.Y * depth, 0), ri.Z + SILL * M);
                         if (behind != null) { ef = Math.Max(0, off - .03) * M; break; }
                     }
                 int? framing = null;
                 if (behind != null)
                 {
-                    k = KindAcross(mid, n, hw + ef + behind.Width, ri.Z);
+                    k = KindAcross(mid, n, width + ef + behind.Width, ri.Z);
                     if (H1Model.Warm(k)) continue;
                     // The inner wall's framing depth is kept, or its width when the core is
                     // unknown. The outer wall's type then names the envelope wall.
-                    framing = wcache[wtype.Id.Value].Info.FramingMm ?? (int)Math.Round(hw * FT * 1000);
+                    framing = wcache[wtype.Id.Value].Info.FramingMm ?? (int)Math.Round(width * FT * 1000);
                     wtype = behind.WallType;
                 }
                 if (!wcache.TryGetValue(wtype.Id.Value, out var wc)) wcache[wtype.Id.Value] = wc = (NameOf(wtype), WallInfoOf(wtype));
@@ -545,10 +545,10 @@ internal sealed class H1Collect
                 if (bottom > ri.Z + 1.8 * M) continue;
                 var bot = Math.Max(bottom, ri.Z);
                 var cap = top;
-                var sill = above != null ? KindAt(new XYZ(mid.X + n.X * .5, mid.Y + n.Y * .5, above.Value + M)) : null;
+                var upstairs = above != null ? KindAt(new XYZ(mid.X + n.X * .5, mid.Y + n.Y * .5, above.Value + M)) : null;
                 // When a heated room lies a storey above, the wall is capped at that floor.
                 // Otherwise it is capped at the room's ceiling when one is known.
-                if (sill == "heated") cap = Math.Min(top, above!.Value);
+                if (upstairs == "heated") cap = Math.Min(top, above!.Value);
                 else if (ceil != null) cap = Math.Min(top, ceil.Value);
                 var h = Math.Max(0.0, cap - bot) * FT;
                 if (h <= 0) continue;
@@ -570,7 +570,7 @@ internal sealed class H1Collect
                 totals.Wall(name, adjoins, ri.Level, len * FT, h, info, framing);
                 // The frame is recorded under the inner wall when one was found behind, so joint
                 // counting uses the framed wall.
-                totals.Frame((behind ?? wall).Id.Value, name, adjoins, len * FT, h, sill == "heated");
+                totals.Frame((behind ?? wall).Id.Value, name, adjoins, len * FT, h, upstairs == "heated");
             }
     }
 
@@ -584,7 +584,7 @@ internal sealed class H1Collect
         // The room box is sampled on a 300 mm grid, and each cell is tested at its centre. For
         // example, a 3.1 m wide box gives ceil(3.1/0.3) = 11 columns.
         int nx = (int)Math.Ceiling((b.Max.X - b.Min.X) / STEP), ny = (int)Math.Ceiling((b.Max.Y - b.Min.Y) / STEP);
-        int inRoom = 0, slab = 0, sus = 0, garage = 0, outside = 0, rvOut = 0;
+        int inRoom = 0, slab = 0, sus = 0, garage = 0, outside = 0, roof = 0;
         for (int ix = 0; ix < nx; ix++)
         {
             var x = b.Min.X + (ix + .5) * STEP;
@@ -603,7 +603,7 @@ internal sealed class H1Collect
                 }
                 else if (under == null || !H1Model.Warm(under)) outside++;
                 // Roof wherever no heated room lies a storey above.
-                if (above == null || KindAt(new XYZ(x, y, above.Value + M)) != "heated") rvOut++;
+                if (above == null || KindAt(new XYZ(x, y, above.Value + M)) != "heated") roof++;
             }
         }
         if (inRoom == 0) return;
@@ -614,7 +614,7 @@ internal sealed class H1Collect
         totals.SuspendedGround += sus * a;
         totals.OverGarage += garage * a;
         totals.OverOutside += outside * a;
-        totals.Roof += rvOut * a;
+        totals.Roof += roof * a;
     }
 
     /// <summary>
@@ -873,17 +873,17 @@ internal sealed class H1Collect
     /// names each from a plan text note inside it. Returns how many rooms were
     /// placed and how many were named.
     /// </summary>
-    public static (int Volumes, int Named) TempRooms(Document doc)
+    public static (int Rooms, int Named) TempRooms(Document doc)
     {
         var last = LastPhase(doc);
         var made = new List<(Autodesk.Revit.DB.Architecture.Room Room, Autodesk.Revit.DB.Level Level)>();
-        var withRoom = new HashSet<long>();
+        var withDoors = new HashSet<long>();
         foreach (Element e in new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Doors).WhereElementIsNotElementType())
-            try { withRoom.Add(e.LevelId.Value); } catch { }
+            try { withDoors.Add(e.LevelId.Value); } catch { }
         foreach (var lv in new FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Level)).Cast<Autodesk.Revit.DB.Level>())
         {
             // Rooms are placed only on levels that have at least one door.
-            if (!withRoom.Contains(lv.Id.Value)) continue;
+            if (!withDoors.Contains(lv.Id.Value)) continue;
             ICollection<ElementId> ids;
             try { ids = last != null ? doc.Create.NewRooms2(lv, last) : doc.Create.NewRooms2(lv); }
             catch { continue; }
@@ -913,8 +913,8 @@ internal sealed class H1Collect
             var z = lv.Elevation + M;
             if (!notes.TryGetValue(lv.Id.Value, out var vs)) continue;
             var ts = new List<string>();
-            foreach (var (P, txt) in vs)
-                try { if (r.IsPointInRoom(new XYZ(P.X, P.Y, z))) ts.Add(txt); } catch { }
+            foreach (var (p, txt) in vs)
+                try { if (r.IsPointInRoom(new XYZ(p.X, p.Y, z))) ts.Add(txt); } catch { }
             if (ts.Count == 0) continue;
             // Names that read as non-heated are preferred, then the shortest.
             var pick = ts.OrderBy(t => H1Model.RoomKind(t) == "heated" ? 1 : 0).ThenBy(t => t.Length).First();

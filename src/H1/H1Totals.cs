@@ -214,8 +214,8 @@ internal sealed class H1Totals
                         ["id"] = f.Id,
                         ["length"] = H1Model.R(f.Length, 3),
                         ["height"] = H1Model.R(f.Height, 3),
-                        ["openings"] = new JsonArray(f.Openings.Select(x => (JsonNode)new JsonArray(
-                            x.Select(v => JsonValue.Create(v)).ToArray()!)).ToArray()),
+                        ["openings"] = new JsonArray(f.Openings.Select(o => (JsonNode)new JsonArray(
+                            o.Select(v => JsonValue.Create(v)).ToArray()!)).ToArray()),
                         ["ends"] = f.Ends,
                         ["tees"] = f.Tees,
                         ["lower"] = f.Lower,
