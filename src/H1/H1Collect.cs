@@ -118,7 +118,7 @@ internal sealed class H1Collect
             Room = room,
             Name = name,
             Number = Str(room, BuiltInParameter.ROOM_NUMBER),
-            Kind = H1Model.ExistingLevel.IsMatch(level) ? "existing" : H1Model.RoomKind(name),
+            Kind = H1Model.ExistingLevel.IsMatch(level) ? H1Model.Existing : H1Model.RoomKind(name),
             Level = level,
             Z = (lv?.Elevation ?? 0) + Dbl(room, BuiltInParameter.ROOM_LOWER_OFFSET),
             Area = room.Area * FT * FT,
@@ -191,7 +191,7 @@ internal sealed class H1Collect
             : byId.TryGetValue(r.Id.Value, out var i) ? i.Kind : H1Model.RoomKind(Str(r, BuiltInParameter.ROOM_NAME));
     }
 
-    string KindAt(XYZ p) => RoomKindAt(p) ?? "outside";
+    string KindAt(XYZ p) => RoomKindAt(p) ?? H1Model.Outside;
 
     /// <summary>
     /// The room kind found just across a wall from the room: three depths out and
@@ -212,11 +212,11 @@ internal sealed class H1Collect
                 foreach (var k in kinds) if (H1Model.Warm(k)) return k;
                 // When no probe at that depth finds a warm kind, a garage outranks any other kind
                 // found there.
-                return kinds.Contains("garage") ? "garage" : kinds[0];
+                return kinds.Contains(H1Model.Garage) ? H1Model.Garage : kinds[0];
             }
         }
         // Nothing found at any depth or height is taken as outside.
-        return "outside";
+        return H1Model.Outside;
     }
 
     void IndexFloors()
@@ -538,7 +538,7 @@ internal sealed class H1Collect
                 }
                 if (!wcache.TryGetValue(wtype.Id.Value, out var wc)) wcache[wtype.Id.Value] = wc = (NameOf(wtype), WallInfoOf(wtype));
                 var (name, info) = wc;
-                var adjoins = k == "garage" ? "garage" : "outside";
+                var adjoins = k == H1Model.Garage ? H1Model.Garage : H1Model.Outside;
                 var (bottom, top, roof) = WallTopBottom(wall);
                 // A wall based more than 1.8 m above the room's floor is not part of this room's
                 // envelope.
@@ -548,7 +548,7 @@ internal sealed class H1Collect
                 var upstairs = above != null ? KindAt(new XYZ(mid.X + n.X * .5, mid.Y + n.Y * .5, above.Value + M)) : null;
                 // When a heated room lies a storey above, the wall is capped at that floor.
                 // Otherwise it is capped at the room's ceiling when one is known.
-                if (upstairs == "heated") cap = Math.Min(top, above!.Value);
+                if (upstairs == H1Model.Heated) cap = Math.Min(top, above!.Value);
                 else if (ceil != null) cap = Math.Min(top, ceil.Value);
                 var h = Math.Max(0.0, cap - bot) * FT;
                 if (h <= 0) continue;
@@ -570,7 +570,7 @@ internal sealed class H1Collect
                 totals.Wall(name, adjoins, ri.Level, len * FT, h, info, framing);
                 // The frame is recorded under the inner wall when one was found behind, so joint
                 // counting uses the framed wall.
-                totals.Frame((behind ?? wall).Id.Value, name, adjoins, len * FT, h, upstairs == "heated");
+                totals.Frame((behind ?? wall).Id.Value, name, adjoins, len * FT, h, upstairs == H1Model.Heated);
             }
     }
 
@@ -594,7 +594,7 @@ internal sealed class H1Collect
                 if (!ri.Room.IsPointInRoom(new XYZ(x, y, zm))) continue;
                 inRoom++;
                 var under = below == null ? null : RoomKindAt(new XYZ(x, y, below.Value + M));
-                if (under == "garage") garage++;
+                if (under == H1Model.Garage) garage++;
                 else if (under == null && (below == null || fk == "slab"))
                 {
                     // An explicit timber floor makes the floor suspended. With no floor type
@@ -603,7 +603,7 @@ internal sealed class H1Collect
                 }
                 else if (under == null || !H1Model.Warm(under)) outside++;
                 // Roof wherever no heated room lies a storey above.
-                if (above == null || KindAt(new XYZ(x, y, above.Value + M)) != "heated") roof++;
+                if (above == null || KindAt(new XYZ(x, y, above.Value + M)) != H1Model.Heated) roof++;
             }
         }
         if (inRoom == 0) return;
@@ -640,8 +640,8 @@ internal sealed class H1Collect
             catch { continue; }
             if (t.Length > 0 && !totals.GroundTypes.Contains(t)) totals.GroundTypes.Add(t);
             // Timber words are tested first, so a name matching both lists counts as timber.
-            if (new[] { "timber", "joist", "bearer", "ply", "particle" }.Any(t.Contains)) sus++;
-            else if (new[] { "slab", "raft", "concrete", "pod", "firth", "maxraft" }.Any(t.Contains)) sl++;
+            if (H1Model.TimberLike.Any(t.Contains)) sus++;
+            else if (H1Model.SlabLike.Any(t.Contains)) sl++;
         }
         return sus > sl;
     }
@@ -677,7 +677,7 @@ internal sealed class H1Collect
             if (fr[i] != null)
                 kind[i] = byId.TryGetValue(fr[i]!.Id.Value, out var ri) ? ri.Kind : H1Model.RoomKind(Str(fr[i], BuiltInParameter.ROOM_NAME));
         // If either room is known, the missing side is outside.
-        if (kind[0] != null || kind[1] != null) return [kind[0] ?? "outside", kind[1] ?? "outside"];
+        if (kind[0] != null || kind[1] != null) return [kind[0] ?? H1Model.Outside, kind[1] ?? H1Model.Outside];
         // No room either side: look a metre out along the facing direction, both ways.
         try
         {
@@ -690,7 +690,7 @@ internal sealed class H1Collect
             return [KindAt(new XYZ(loc.X + norm.X * off, loc.Y + norm.Y * off, z)),
                     KindAt(new XYZ(loc.X - norm.X * off, loc.Y - norm.Y * off, z))];
         }
-        catch { return ["outside", "outside"]; }
+        catch { return [H1Model.Outside, H1Model.Outside]; }
     }
 
     void Openings()
@@ -734,17 +734,17 @@ internal sealed class H1Collect
                         // down, to reach a room under a deep roof.
                         if (!H1Model.Warm(zone)) zone = KindAt(new XYZ(p.X, p.Y, p.Z - 2 * M));
                     }
-                    catch { zone = "outside"; }
+                    catch { zone = H1Model.Outside; }
                     rec.InEnvelope = H1Model.Ours(zone);
-                    rec.Adjoins = "outside";
-                    rec.Sides = [zone, "outside"];
+                    rec.Adjoins = H1Model.Outside;
+                    rec.Sides = [zone, H1Model.Outside];
                     totals.Opening(rec);
                     continue;
                 }
                 var side = Sides(inst, last);
                 if (H1Model.Warm(side[0]) && H1Model.Warm(side[1])) continue;       // inside the envelope
                 // An opening to the existing building is dropped unless one side is ours.
-                if (side.Contains("existing") && !H1Model.Ours(side[0]) && !H1Model.Ours(side[1])) continue;
+                if (side.Contains(H1Model.Existing) && !H1Model.Ours(side[0]) && !H1Model.Ours(side[1])) continue;
                 var ours = H1Model.Ours(side[0]);
                 var other = H1Model.Ours(side[1]);
                 if (ours || other)
@@ -753,14 +753,14 @@ internal sealed class H1Collect
                     // is taken.
                     var adj = ours ? side[1] : side[0];
                     rec.InEnvelope = true;
-                    rec.Adjoins = adj == "garage" ? "garage" : "outside";
+                    rec.Adjoins = adj == H1Model.Garage ? H1Model.Garage : H1Model.Outside;
                 }
                 else
                 {
                     // Neither side is ours: outside, or between the garage and outside.
-                    var g = side.Contains("garage");
+                    var g = side.Contains(H1Model.Garage);
                     rec.InEnvelope = false;
-                    rec.Adjoins = g ? "garage-outside" : "outside";
+                    rec.Adjoins = g ? "garage-outside" : H1Model.Outside;
                     rec.GarageDoor = cat == "door" && g && H1Model.IsGarageDoor(family, typeName, mw);
                 }
                 rec.Sides = side;
@@ -811,7 +811,7 @@ internal sealed class H1Collect
         var t = h.totals;
         var (rooms, unplaced) = RoomsOf(doc);
         if (unplaced > 0) t.Warn($"{unplaced} rooms are not placed or not enclosed and are left out.");
-        var heated = rooms.Where(r => r.Kind == "heated").ToList();
+        var heated = rooms.Where(r => r.Kind == H1Model.Heated).ToList();
         // With no heated rooms there is nothing to export, so the message describes what the model
         // does contain.
         if (heated.Count == 0) throw new NoRoomsException(Describe(rooms, unplaced));
@@ -821,8 +821,8 @@ internal sealed class H1Collect
         foreach (var r in rooms) h.byId[r.Id] = r;
         // Existing rooms are left out of the storey groups, so Above and Below never step onto an
         // existing floor.
-        h.groups = Storeys(rooms.Where(r => r.Kind != "existing"));
-        var ex = rooms.Where(r => r.Kind == "existing").Select(r => r.Level).Distinct().OrderBy(s => s, StringComparer.Ordinal).ToList();
+        h.groups = Storeys(rooms.Where(r => r.Kind != H1Model.Existing));
+        var ex = rooms.Where(r => r.Kind == H1Model.Existing).Select(r => r.Level).Distinct().OrderBy(s => s, StringComparer.Ordinal).ToList();
         if (ex.Count > 0) t.Warn("Rooms on " + string.Join(", ", ex) + " are the existing building and are left out; walls, windows and doors to it are not counted.");
         foreach (var g in h.groups)
             t.Levels.Add(new JsonObject { ["z_m"] = Math.Round(g.Min() * FT, 3), ["parts"] = g.Count });
@@ -851,11 +851,11 @@ internal sealed class H1Collect
         // This runs last because it fills in the frames that BoundaryWalls recorded through
         // totals.Frame; frames must exist before their ends and tees are counted.
         h.WallJoints();
-        var a = t.WallOrder.Where(w => w.Info.Function == "interior" && w.Adjoins == "outside")
+        var a = t.WallOrder.Where(w => w.Info.Function == "interior" && w.Adjoins == H1Model.Outside)
             .OrderBy(w => w.Type, StringComparer.Ordinal).Select(w => $"{w.Type} ({w.AreaGross:0.0} m²)").ToList();
         if (a.Count > 0) t.Warn("Interior wall types counted as envelope walls: " + string.Join(", ", a) + ". The space beyond them has no room -- an open stair, a space that is not enclosed -- so it is taken as outside. Place a room there, or take these out in expert mode.");
         if (t.UnassignedM > .5) t.Warn($"{t.UnassignedM:0.0} m of room edges to the outside or the garage run along room separation lines, not walls — no wall is counted there.");
-        if (!rooms.Any(r => r.Kind == "garage") && t.Openings.Any(o => o.GarageDoor == true)) t.Warn("A garage door but no room named GARAGE.");
+        if (!rooms.Any(r => r.Kind == H1Model.Garage) && t.Openings.Any(o => o.GarageDoor == true)) t.Warn("A garage door but no room named GARAGE.");
 
         var file = "";
         try { file = string.IsNullOrEmpty(doc.PathName) ? doc.Title : doc.PathName; } catch { }
@@ -917,7 +917,7 @@ internal sealed class H1Collect
                 try { if (r.IsPointInRoom(new XYZ(p.X, p.Y, z))) ts.Add(txt); } catch { }
             if (ts.Count == 0) continue;
             // Names that read as non-heated are preferred, then the shortest.
-            var pick = ts.OrderBy(t => H1Model.RoomKind(t) == "heated" ? 1 : 0).ThenBy(t => t.Length).First();
+            var pick = ts.OrderBy(t => H1Model.RoomKind(t) == H1Model.Heated ? 1 : 0).ThenBy(t => t.Length).First();
             try { r.get_Parameter(BuiltInParameter.ROOM_NAME).Set(pick); named++; } catch { }
         }
         return (made.Count, named);

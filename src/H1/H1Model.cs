@@ -27,8 +27,8 @@ internal static class H1Model
     static readonly Regex GlazedDoorRx = new(@"glaz|glass|slid|stacker|french|bi-?fold|patio|\blite\b|(half|full|side)\s*light", I);
     static readonly Regex SkylightRx = new(@"sky\s*light|roof\s*(window|light)|velux", I);
     static readonly Regex GarageDoorRx = new(@"garage|sectional|roller|tilt", I);
-    static readonly string[] SlabLike = ["slab", "raft", "concrete", "pod", "firth", "maxraft"];
-    static readonly string[] TimberLike = ["timber", "joist", "bearer", "ply", "particle"];
+    public static readonly string[] SlabLike = ["slab", "raft", "concrete", "pod", "firth", "maxraft"];
+    public static readonly string[] TimberLike = ["timber", "joist", "bearer", "ply", "particle"];
 
     static readonly JsonSerializerOptions Pretty = new()
         { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
