@@ -1,4 +1,5 @@
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Architecture;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -102,13 +103,13 @@ internal sealed class H1Collect
 
     sealed class RoomInfo
     {
-        public Autodesk.Revit.DB.Architecture.Room Room;
+        public Room Room;
         public string Name, Number, Kind, Level;
         public double Z, Area;
         public long Id;
     }
 
-    static RoomInfo Info(Autodesk.Revit.DB.Architecture.Room room)
+    static RoomInfo Info(Room room)
     {
         var lv = room.Level;
         var name = Str(room, BuiltInParameter.ROOM_NAME);
@@ -135,7 +136,7 @@ internal sealed class H1Collect
         int unplaced = 0;
         foreach (Element e in new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Rooms).WhereElementIsNotElementType())
         {
-            if (e is not Autodesk.Revit.DB.Architecture.Room r) continue;
+            if (e is not Room r) continue;
             try { if (r.Location == null || r.Area <= 0) { unplaced++; continue; } } catch { continue; }
             all.Add(Info(r));
         }
@@ -184,7 +185,7 @@ internal sealed class H1Collect
     /// </summary>
     string? RoomKindAt(XYZ p)
     {
-        Autodesk.Revit.DB.Architecture.Room? r = null;
+        Room? r = null;
         try { r = doc.GetRoomAtPoint(p); } catch { }
         return r == null
             ? null
@@ -298,10 +299,10 @@ internal sealed class H1Collect
     /// </summary>
     (double Bottom, double Top, bool Roof) WallTopBottom(Wall wall)
     {
-        var b = doc.GetElement(Eid(wall, BuiltInParameter.WALL_BASE_CONSTRAINT)) as Autodesk.Revit.DB.Level;
+        var b = doc.GetElement(Eid(wall, BuiltInParameter.WALL_BASE_CONSTRAINT)) as Level;
         var bottom = (b?.Elevation ?? 0) + Dbl(wall, BuiltInParameter.WALL_BASE_OFFSET);
         var t = Eid(wall, BuiltInParameter.WALL_HEIGHT_TYPE);
-        var tl = t != ElementId.InvalidElementId ? doc.GetElement(t) as Autodesk.Revit.DB.Level : null;
+        var tl = t != ElementId.InvalidElementId ? doc.GetElement(t) as Level : null;
         // Without a top level, the top is the base plus the unconnected height.
         var top = tl != null ? tl.Elevation + Dbl(wall, BuiltInParameter.WALL_TOP_OFFSET) : bottom + Dbl(wall, BuiltInParameter.WALL_USER_HEIGHT_PARAM);
         var roof = false;
@@ -444,7 +445,7 @@ internal sealed class H1Collect
             }
             catch { }
         }
-        tps = [.. (from l in new FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Level)).Cast<Autodesk.Revit.DB.Level>()
+        tps = [.. (from l in new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>()
                    where TopPlate.IsMatch(NameOf(l)) select l.Elevation).OrderBy(z => z)];
     }
 
@@ -670,7 +671,7 @@ internal sealed class H1Collect
     string[] Sides(FamilyInstance inst, Phase? phase)
     {
         var kind = new string[2];
-        var fr = new Autodesk.Revit.DB.Architecture.Room?[2];
+        var fr = new Room?[2];
         try { fr[0] = phase != null ? inst.get_FromRoom(phase) : inst.FromRoom; } catch { }
         try { fr[1] = phase != null ? inst.get_ToRoom(phase) : inst.ToRoom; } catch { }
         for (int i = 0; i < 2; i++)
@@ -876,11 +877,11 @@ internal sealed class H1Collect
     public static (int Rooms, int Named) TempRooms(Document doc)
     {
         var last = LastPhase(doc);
-        var made = new List<(Autodesk.Revit.DB.Architecture.Room Room, Autodesk.Revit.DB.Level Level)>();
+        var made = new List<(Room Room, Level Level)>();
         var withDoors = new HashSet<long>();
         foreach (Element e in new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Doors).WhereElementIsNotElementType())
             try { withDoors.Add(e.LevelId.Value); } catch { }
-        foreach (var lv in new FilteredElementCollector(doc).OfClass(typeof(Autodesk.Revit.DB.Level)).Cast<Autodesk.Revit.DB.Level>())
+        foreach (var lv in new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>())
         {
             // Rooms are placed only on levels that have at least one door.
             if (!withDoors.Contains(lv.Id.Value)) continue;
@@ -888,7 +889,7 @@ internal sealed class H1Collect
             try { ids = last != null ? doc.Create.NewRooms2(lv, last) : doc.Create.NewRooms2(lv); }
             catch { continue; }
             foreach (var id in ids)
-                if (doc.GetElement(id) is Autodesk.Revit.DB.Architecture.Room r) made.Add((r, lv));
+                if (doc.GetElement(id) is Room r) made.Add((r, lv));
         }
         if (made.Count == 0) return (0, 0);
         // The regenerate lets the new rooms report geometry before the point-in-room tests.
