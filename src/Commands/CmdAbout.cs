@@ -37,8 +37,8 @@ namespace EZTable.Commands
             dialog.AddCommandLink(TaskDialogCommandLinkId.CommandLink3, "Code signing policy", CodeSigningUrl);
             dialog.AddCommandLink(TaskDialogCommandLinkId.CommandLink4, "Website", HomeUrl);
 
-            // Maps each link back to the same address it shows as supporting text, so lines 39 to
-            // 42 and this switch must change together. Close or dismissing the dialog gives null
+            // Maps each link back to the same address it shows as supporting text, so the links
+            // above and this switch must change together. Close or dismissing the dialog gives null
             // and nothing opens.
             string url = dialog.Show() switch
             {

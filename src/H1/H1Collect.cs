@@ -569,8 +569,8 @@ internal sealed class H1Collect
                     continue;
                 }
                 totals.Wall(name, adjoins, ri.Level, len * FT, h, info, framing);
-                // The frame is recorded under the inner wall when one was found behind, so joint
-                // counting uses the framed wall.
+                // The frame is recorded under the wall found behind the lining, when there is one,
+                // so joint counting uses the framed wall.
                 totals.Frame((behind ?? wall).Id.Value, name, adjoins, len * FT, h, upstairs == H1Model.Heated);
             }
     }
